@@ -32,7 +32,7 @@ namespace Galrazo {
         }
       }
 
-      string local = Galrazo.GetFolderPath(Galrazo.SpecialFolder.LocalApplicationData);
+      string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
       foreach (string folder in new[] {
         Path.Combine(local, "Programs", "Codex"),
         Path.Combine(local, "Programs", "ChatGPT"),
@@ -44,7 +44,7 @@ namespace Galrazo {
       // binaries exist.
       AddTree(result, Path.Combine(local, "OpenAI", "Codex", "bin"), 3);
 
-      string roaming = Galrazo.GetFolderPath(Galrazo.SpecialFolder.ApplicationData);
+      string roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
       foreach (string folder in Directories(Path.Combine(roaming, "npm", "node_modules", "@openai"), "codex*"))
         AddTree(result, folder, 5);
 
@@ -57,7 +57,7 @@ namespace Galrazo {
           AddTree(result, folder, 7);
       }
 
-      string userProfile = Galrazo.GetFolderPath(Galrazo.SpecialFolder.UserProfile);
+      string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
       foreach (string editor in new[] { ".vscode", ".vscode-insiders", ".cursor" }) {
         string extensions = Path.Combine(userProfile, editor, "extensions");
         foreach (string folder in Directories(extensions, "openai.chatgpt-*")) {
@@ -66,7 +66,7 @@ namespace Galrazo {
         }
       }
 
-      string path = Galrazo.GetEnvironmentVariable("PATH") ?? "";
+      string path = Environment.GetEnvironmentVariable("PATH") ?? "";
       foreach (string folder in path.Split(';')) {
         string cleaned = folder.Trim().Trim('"');
         // PATH entries ending in Microsoft\WindowsApps are skipped, and quotes and surrounding

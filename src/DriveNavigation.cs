@@ -16,7 +16,7 @@ namespace Galrazo {
     /// Explorer is started from the Windows folder by full path rather than by a name resolved
     /// through the search path.
     /// </summary>
-    public static ProcessStartInfo Explorer(string name) { var root = Root(name); return new ProcessStartInfo(Path.Combine(Galrazo.GetFolderPath(Galrazo.SpecialFolder.Windows), "explorer.exe"), root) { UseShellExecute = true }; }
+    public static ProcessStartInfo Explorer(string name) { var root = Root(name); return new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"), root) { UseShellExecute = true }; }
     public static bool Ready(string name) {
       // An invalid name or an unavailable drive counts as not ready. Network, optical and other
       // drive types are never treated as ready.

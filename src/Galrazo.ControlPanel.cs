@@ -187,7 +187,7 @@ return Aggregate(values);}finally{Marshal.FreeHGlobal(buffer);}}catch{return nul
    // The mutex is released only after the window closes, so a new launch during the session is
    // treated as a second instance.
    if(mutex!=null){mutex.ReleaseMutex();mutex.Dispose();}
-   }catch(Exception error){ LogError(root,error); Galrazo.ExitCode=1; }
+   }catch(Exception error){ LogError(root,error); Environment.ExitCode=1; }
  }
 }
 }

@@ -13,8 +13,8 @@ namespace Galrazo {
     public const string RegistryPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Galrazo.CodexUsageUtility";
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] static extern int GetCurrentPackageFullName(ref uint length, StringBuilder name);
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)] static extern void SHChangeNotify(uint eventId, uint flags, string item1, IntPtr item2);
-    public static string Root { get { return Path.Combine(Galrazo.GetFolderPath(Galrazo.SpecialFolder.LocalApplicationData), "Galrazo", "Codex Usage Utility"); } }
-    public static string DesktopLink { get { return Path.Combine(Galrazo.GetFolderPath(Galrazo.SpecialFolder.DesktopDirectory), "Team 357 Codex Usage Utility.lnk"); } }
+    public static string Root { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galrazo", "Codex Usage Utility"); } }
+    public static string DesktopLink { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Team 357 Codex Usage Utility.lnk"); } }
     /// <summary>
     /// Compares full paths without case or a trailing backslash. A null or malformed path compares
     /// unequal instead of throwing.
@@ -83,12 +83,12 @@ namespace Galrazo {
     public static bool IsOurShortcut(string path, string root) { return SamePath(ShortcutTarget(path), Path.Combine(root, ExeName)); }
     public static ProcessStartInfo ShowShortcut(string path) {
       if (!File.Exists(path) || !string.Equals(Path.GetExtension(path), ".lnk", StringComparison.OrdinalIgnoreCase)) throw new IOException("Create the desktop shortcut first, then try Show shortcut.");
-      return new ProcessStartInfo(Path.Combine(Galrazo.GetFolderPath(Galrazo.SpecialFolder.Windows), "explorer.exe"), "/select,\"" + Path.GetFullPath(path) + "\"") { UseShellExecute = true };
+      return new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"), "/select,\"" + Path.GetFullPath(path) + "\"") { UseShellExecute = true };
     }
     public static void Shortcut(string path, string root) {
       path = Path.GetFullPath(path); root = Path.GetFullPath(root);
       var existing = File.Exists(path);
-      var startMenu = Path.Combine(Galrazo.GetFolderPath(Galrazo.SpecialFolder.Programs), "Team 357 Codex Usage Utility.lnk");
+      var startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Team 357 Codex Usage Utility.lnk");
       // Private or packaged copies must not write the shared desktop or Start menu shortcut,
       // because it would point into their own folder.
       if ((SamePath(path, DesktopLink) || SamePath(path, startMenu)) && (IsPrivateCopy(root) || PackagedProcess())) throw new InvalidOperationException("Open Setup from Windows File Explorer to create the desktop shortcut. This test copy cannot replace your installed shortcut.");

@@ -135,7 +135,7 @@ namespace Galrazo {
   void Connect(){
    attempted=true;
    try{
-    string path=Path.Combine(Galrazo.SystemDirectory,@"nvml.dll");
+    string path=Path.Combine(Environment.SystemDirectory,@"nvml.dll");
     if(File.Exists(path))library=LoadLibraryEx(path,IntPtr.Zero,0x1100);
     // The library is used only if every export resolves and init returns 0. At most 16 devices are
     // taken.

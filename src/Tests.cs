@@ -48,7 +48,7 @@ namespace Galrazo {
    a(s.History.All(p=>p.At>=at-1209600)&&new LocalStore(folder,null).History.All(p=>p.At>=at-1209600),"Two-week retention is enforced on disk even without a live account");
    // The settings file is overwritten with invalid text for the next check.
    s.Settings.Mini=true;s.Save();a(new LocalStore(folder,null).Settings.Mini,"Mini preference survives restart");File.WriteAllText(Path.Combine(folder,"settings.json"),"broken json");
-   a(!new LocalStore(folder,null).Settings.Motion,"Corrupt preferences recover to safe defaults");long reset=e.Weekly.Reset;
+   a(!new LocalStore(folder,null).Settings.Motion,"Corrupt preferences recover to safe defaults");long reset=e.Weekly.Reset=at+86400;
    // The drop from 95 to 0 starts a new segment, so only the 0 and 2 readings of "test" count.
    // Moving the reset by 604800 s (7 days) must match no stored cycle.
    s.History=new List<HistoryPoint>{new HistoryPoint{At=at-120,Reset=reset,Used=95,Account="test"},new HistoryPoint{At=at-60,Reset=reset,Used=0,Account="test"},new HistoryPoint{At=at,Reset=reset,Used=2,Account="test"},new HistoryPoint{At=at,Reset=reset,Used=99,Account="other"}};a(s.Current(e).Count==2&&s.Current(e)[0].Used==0,"Early reset or percentage correction starts a fresh graph segment without mixing accounts");e.Weekly.Reset+=604800;a(s.Current(e).Count==0,"Changed reset schedule selects a new history cycle");e.Weekly.Reset=reset;var creditsFull=Json.Decode<Dictionary<string,object>>("{\"rateLimits\":{\"primary\":{\"usedPercent\":100,\"windowDurationMins\":10080,\"resetsAt\":1789353372},\"credits\":{\"hasCredits\":true,\"balance\":\"100\"}}}");a(UsageSnapshot.Parse(creditsFull,"test").Weekly.Used==100,"Extra credits do not falsely refill the included weekly percentage");
@@ -62,7 +62,7 @@ namespace Galrazo {
    a(!Sharing.Message.Contains("128.4M") && !Sharing.Message.Contains("42%"),"Public share message is independent of displayed readings");
    // The report is written first. A non-zero exit code then lets a calling script detect any
    // failure.
-   File.WriteAllLines(reportPath,lines);if(lines.Any(x=>x.StartsWith("FAIL")))Galrazo.ExitCode=1;
+   File.WriteAllLines(reportPath,lines);if(lines.Any(x=>x.StartsWith("FAIL")))Environment.ExitCode=1;
   }
  }
 }
