@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
@@ -157,6 +158,126 @@ return Aggregate(values);}finally{Marshal.FreeHGlobal(buffer);}}catch{return nul
     d.DrawGeometry(area,null,fill);d.DrawGeometry(null,new Pen(Ink.Blue,2),line);
    }
    var last=map(rows[rows.Length-1]);d.DrawEllipse(Ink.Brush("#451687FF"),null,last,6,6);d.DrawEllipse(Ink.Ice,null,last,2.5,2.5);d.Pop();
+  }
+ }
+ /// <summary>
+ /// The main window: creates and joins every part of the widget. All sizes are in a 400-wide
+ /// design, scaled to the width that HardwareLayout allows; mini mode keeps only the usage row.
+ /// </summary>
+ public sealed class Panel {
+  const double HeaderHeight=30,UsageHeight=64,DetailsHeight=302;
+  readonly Window window;readonly string root,capturing;readonly bool smoke;readonly LocalStore store;readonly UpdateService updates;readonly PcMonitor monitor=new PcMonitor();readonly DesktopFeatures features;
+  readonly Grid design=new Grid{Width=400};readonly StackPanel main=new StackPanel(),settings=new StackPanel{Margin=new Thickness(12,4,12,0)},share=new StackPanel{Margin=new Thickness(12,4,12,0)},others=new StackPanel(),drives=new StackPanel();
+  readonly Horizon horizon=new Horizon();readonly UsageBar bar=new UsageBar{Height=22};readonly HistoryGraph graph=new HistoryGraph{Height=84};readonly MeterStrip cpu=new MeterStrip{Height=12},gpu=new MeterStrip{Height=12},ram=new MeterStrip{Height=12};
+  readonly DispatcherTimer codexTimer=new DispatcherTimer{Interval=TimeSpan.FromMinutes(1)},pcTimer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(3)};readonly CancellationTokenSource closing=new CancellationTokenSource();
+  readonly TextBlock percent,reset,credits,tokens,status,cpuText,gpuText,ramText,temperature,settingsNote,shareNote;readonly FrameworkElement header,usageRow,details,temperatureRow,drivesPart;readonly ScrollViewer driveScroll;readonly Button download,install;
+  CodexRpc codex;PcSnapshot pc;UpdateRelease release;UIElement view;Action refresh=delegate{};bool hot,codexBusy,pcBusy,codexRead,pcRead,closed;int pcTicks;
+  Preferences Settings=>store.Settings;
+  public Window Window=>window;
+  public Panel(string root,bool capture,bool smoke,string[] args){
+   this.root=root;this.smoke=smoke;capturing=capture?args.First(a=>a.StartsWith("--capture")):null;view=capturing=="--capture-settings"?settings:capturing=="--capture-share"?share:(UIElement)main;
+   store=new LocalStore(Path.Combine(root,"data"));updates=new UpdateService(store.Folder);updates.Prune();
+   window=new Window{Title=Product.Title,WindowStyle=WindowStyle.None,WindowStartupLocation=WindowStartupLocation.Manual,Topmost=Settings.AlwaysOnTop,Width=Settings.Width,Height=Settings.Height,FontFamily=new FontFamily("Bahnschrift"),Content=design};
+   DesktopFeatures.StyleFrame(window);Paint(window,Control.BackgroundProperty,"080F1A");horizon.Motion=Settings.Motion;
+   var title=Text("Team 357 · Codex Usage",13);title.VerticalAlignment=VerticalAlignment.Center;var buttons=Row(Command("Settings",null,()=>Show(view==settings?main:settings)),Command("Share",null,()=>Show(view==share?main:share)),Command("–",null,()=>DesktopFeatures.Minimize(window)),Command("×",null,window.Close));buttons.HorizontalAlignment=HorizontalAlignment.Right;
+   header=new Grid{Height=HeaderHeight,Margin=new Thickness(12,4,12,0),Children={title,buttons}};
+   percent=Text("Reading…",15);percent.HorizontalAlignment=HorizontalAlignment.Right;reset=Text("",10,"7994AD");
+   usageRow=new StackPanel{Height=UsageHeight,Margin=new Thickness(12,6,12,0),Children={new Grid{Children={Text("Codex weekly allowance",13),percent}},new Border{Height=22,Margin=new Thickness(0,4,0,4),Child=bar},reset}};
+   credits=Text("",11,"7994AD");tokens=Text("",11,"7994AD");status=Text("",11,"7994AD");status.TextWrapping=TextWrapping.Wrap;status.MaxHeight=30;cpuText=Text("CPU —",11);gpuText=Text("GPU —",11);ramText=Text("RAM —",11);
+   details=new StackPanel{Height=DetailsHeight,Margin=new Thickness(12,0,12,0),Children={new StackPanel{Height=100,Children={others,credits,tokens,status}},Text("This week",10,"7994AD"),new Border{Height=84,Margin=new Thickness(0,2,0,10),Child=graph},Meter(cpuText,cpu),Meter(gpuText,gpu),Meter(ramText,ram)}};
+   temperature=Text("",12);temperature.VerticalAlignment=VerticalAlignment.Center;temperatureRow=new Border{Height=HardwareLayout.TemperatureHeight,Padding=new Thickness(12,0,12,0),Child=temperature};
+   driveScroll=new ScrollViewer{Content=drives};drivesPart=new StackPanel{Margin=new Thickness(12,0,12,0),Children={new Border{Height=HardwareLayout.DriveHeadingHeight,Child=Text("Drives",11,"7994AD")},driveScroll}};
+   settingsNote=Text("",11,"F9BC78");settingsNote.TextWrapping=TextWrapping.Wrap;shareNote=Text("",11,"F9BC78");shareNote.TextWrapping=TextWrapping.Wrap;
+   download=Command("Download",settingsNote,DownloadUpdate);download.IsEnabled=false;install=Command("Install",settingsNote,()=>{Start(updates.Installer(release));window.Close();});install.IsEnabled=false;
+   foreach(var part in new UIElement[]{Text("Settings",15),Toggle("Mini mode",()=>Settings.Mini,v=>Settings.Mini=v),Toggle("Temperatures in °F",()=>Settings.Fahrenheit,v=>{Settings.Fahrenheit=v;ShowTemperature();}),Toggle("Always on top",()=>Settings.AlwaysOnTop,SetTop),Toggle("Day theme",()=>Settings.LightTheme,SetTheme),Toggle("Background motion",()=>Settings.Motion,v=>{Settings.Motion=v;horizon.Motion=v;}),
+    Text("Installation: "+Installation.Detect(root),11,"7994AD"),Row(Command("Create desktop shortcut",settingsNote,()=>{Installation.Shortcut(Installation.DesktopLink,root);settingsNote.Text="The desktop shortcut is ready.";}),Command("Show shortcut",settingsNote,()=>Start(Installation.ShowShortcut(Installation.DesktopLink))),Command("Uninstall",settingsNote,()=>{Start(Installation.Uninstaller(root));window.Close();})),
+    Text("Version "+Product.Version,11,"7994AD"),Row(Command("Check for updates",settingsNote,CheckUpdate),download,install),settingsNote,Command("Back",null,()=>Show(main))})settings.Children.Add(part);
+   var message=Text(Sharing.Message,12);message.TextWrapping=TextWrapping.Wrap;var links=Row();foreach(string name in new[]{"Email","WhatsApp","LinkedIn","X","Page"})links.Children.Add(Command(name,shareNote,()=>Start(new System.Diagnostics.ProcessStartInfo(Sharing.Link(name)){UseShellExecute=true})));
+   foreach(var part in new UIElement[]{Text("Share the utility",15),message,links,shareNote,Command("Back",null,()=>Show(main))})share.Children.Add(part);
+   foreach(var part in new UIElement[]{header,usageRow,details,temperatureRow,drivesPart,settings,share})main.Children.Add(part);
+   design.Children.Add(horizon);design.Children.Add(main);
+   Theme.Apply(window,Settings.LightTheme||capturing=="--capture-day");
+   var area=DesktopFeatures.WorkArea(window);bool saved=Settings.Left!=-1&&Settings.Top!=-1;window.Left=saved?Settings.Left:area.Right-window.Width-16;window.Top=saved?Settings.Top:area.Bottom-window.Height-16;Relayout();
+   if(!capture&&!smoke)features=new DesktopFeatures(window,root,()=>Show(settings),()=>Change(SetTheme,!Settings.LightTheme),()=>Change(SetTop,!Settings.AlwaysOnTop));
+   window.MouseLeftButtonDown+=delegate{window.DragMove();Keep();};
+   pcTimer.Tick+=delegate{ReadPc();};codexTimer.Tick+=delegate{ReadCodex();};
+   window.Loaded+=delegate{Relayout();ReadPc();ReadCodex();pcTimer.Start();codexTimer.Start();};
+   // Every capture but the live one shows the panel as it first opens, once it is drawn.
+   window.ContentRendered+=delegate{if(capturing!=null&&capturing!="--capture-live")window.Dispatcher.BeginInvoke(new Action(Capture),DispatcherPriority.ApplicationIdle);};
+   window.Closed+=delegate{closed=true;pcTimer.Stop();codexTimer.Stop();closing.Cancel();if(features!=null)features.Dispose();monitor.Dispose();if(codex!=null)codex.Dispose();};
+  }
+  void Paint(FrameworkElement element,DependencyProperty property,string hex){string key="Color_"+hex;if(!window.Resources.Contains(key))window.Resources[key]=Ink.Brush("#"+hex);element.SetResourceReference(property,key);}
+  TextBlock Text(string text,double size,string color="EDF6FF"){var block=new TextBlock{Text=text,FontSize=size,TextTrimming=TextTrimming.CharacterEllipsis};Paint(block,TextBlock.ForegroundProperty,color);return block;}
+  static WrapPanel Row(params UIElement[] items){var row=new WrapPanel();foreach(var item in items)row.Children.Add(item);return row;}
+  /// <summary>
+  /// A button whose failure shows its message in note; without a note it goes to the program's
+  /// handler.
+  /// </summary>
+  Button Command(string text,TextBlock note,Action click){var button=new Button{Content=text,FontSize=11,Padding=new Thickness(7,2,7,2),Margin=new Thickness(4,3,0,3)};Paint(button,Control.ForegroundProperty,"EDF6FF");Paint(button,Control.BackgroundProperty,"102B42");Paint(button,Control.BorderBrushProperty,"1B3D5B");button.Click+=delegate{if(note==null){click();return;}note.Text="";try{click();}catch(Exception error){note.Text=error.Message;}};return button;}
+  CheckBox Toggle(string text,Func<bool> get,Action<bool> set){var box=new CheckBox{Content=text,FontSize=12,IsChecked=get(),Margin=new Thickness(0,3,0,3)};Paint(box,Control.ForegroundProperty,"EDF6FF");box.Click+=delegate{Change(set,box.IsChecked==true);};refresh+=()=>box.IsChecked=get();return box;}
+  Grid Meter(TextBlock text,MeterStrip strip){text.VerticalAlignment=VerticalAlignment.Center;strip.Margin=new Thickness(130,0,0,0);return new Grid{Height=28,Children={text,strip}};}
+  static void Start(System.Diagnostics.ProcessStartInfo info){using(System.Diagnostics.Process.Start(info)){}}
+  static Visibility Shown(bool visible){return visible?Visibility.Visible:Visibility.Collapsed;}
+  void Change(Action<bool> set,bool value){set(value);store.Save();refresh();Relayout();}
+  void SetTop(bool top){Settings.AlwaysOnTop=top;window.Topmost=top;}
+  void SetTheme(bool light){Settings.LightTheme=light;Theme.Apply(window,light);foreach(var drawn in new UIElement[]{horizon,bar,graph,cpu,gpu,ram})drawn.InvalidateVisual();}
+  void Show(UIElement next){view=next;Relayout();}
+  void Relayout(){
+   var area=DesktopFeatures.WorkArea(window);var layout=HardwareLayout.Calculate(Settings.Width,area.Width,area.Height,drives.Children.Count,hot);bool home=view==main,mini=home&&Settings.Mini;
+   header.Visibility=Shown(!mini);usageRow.Visibility=Shown(home);details.Visibility=Shown(home&&!mini);temperatureRow.Visibility=Shown(home&&!mini&&hot);drivesPart.Visibility=Shown(home&&!mini&&drives.Children.Count>0);settings.Visibility=Shown(view==settings);share.Visibility=Shown(view==share);
+   driveScroll.Height=Math.Max(0,layout.DriveHeight-HardwareLayout.DriveHeadingHeight);driveScroll.VerticalScrollBarVisibility=layout.ScrollDrives?ScrollBarVisibility.Auto:ScrollBarVisibility.Hidden;
+   double scale=layout.Width/400;design.Height=mini?UsageHeight+6:layout.DesignHeight;design.LayoutTransform=new ScaleTransform(scale,scale);window.Width=layout.Width;window.Height=design.Height*scale;
+   if(!mini&&(Settings.Width!=layout.Width||Settings.Height!=layout.Height)){Settings.Width=layout.Width;Settings.Height=layout.Height;store.Save();}
+   Keep();
+  }
+  /// <summary>
+  /// Keeps the window inside the work area of its screen and saves its position when it moved.
+  /// </summary>
+  void Keep(){var area=DesktopFeatures.WorkArea(window);window.Left=Math.Max(area.Left,Math.Min(window.Left,area.Right-window.Width));window.Top=Math.Max(area.Top,Math.Min(window.Top,area.Bottom-window.Height));if(Settings.Left!=window.Left||Settings.Top!=window.Top){Settings.Left=window.Left;Settings.Top=window.Top;store.Save();}}
+  static CodexRpc Connect(){foreach(string path in CodexLocator.Candidates())try{return new CodexRpc(path);}catch{}throw new FileNotFoundException("Codex was not found on this PC. Install Codex and sign in, and the widget will connect.");}
+  async void ReadCodex(){
+   if(codexBusy||closed)return;codexBusy=true;UsageSnapshot usage=null;TokenActivity activity=null;string error=null;
+   // Codex's own answers keep the client; anything else (no answer, a stopped process) starts a
+   // new one on the next reading.
+   await Task.Run(()=>{try{if(codex==null)codex=Connect();usage=codex.Usage();activity=codex.Tokens();}catch(Exception e){error=e.Message;if(codex!=null&&!(e is CodexRpcError||e is CodexSignInRequired||e is MissingWeeklyQuota)){codex.Dispose();codex=null;}}});
+   codexBusy=false;if(closed){if(codex!=null)codex.Dispose();return;}
+   bar.Available=usage!=null;bar.Warning=usage!=null&&usage.Weekly.Used>=90;bar.Value=usage==null?0:usage.Weekly.Used;bar.InvalidateVisual();
+   percent.Text=usage==null?"Unavailable":usage.Weekly.Used.ToString("0.#")+"% used";reset.Text=usage==null?"":"Resets "+Time(usage.Weekly.Reset);
+   others.Children.Clear();if(usage!=null)foreach(var quota in usage.Others)others.Children.Add(Text(quota.Label+" · "+Span(quota.Minutes)+" window · "+quota.Used.ToString("0.#")+"% used",11));
+   credits.Text=usage==null||usage.Resets==null?"":"Reset credits: "+usage.Resets+(usage.ResetExpiry==null?"":" · first expires "+Time(usage.ResetExpiry.Value));
+   tokens.Text=activity==null?"Token activity unavailable":"Tokens · lifetime "+Count(activity.Lifetime)+" · peak day "+Count(activity.PeakDaily)+(activity.LatestDay==null?"":" · "+activity.LatestDay.Value.ToString("d MMM")+": "+Count(activity.LatestTokens));
+   status.Text=error??"Updated "+DateTime.Now.ToString("HH:mm");Paint(status,TextBlock.ForegroundProperty,error==null?"7994AD":"FF5B73");
+   if(usage!=null){store.Add(usage);graph.Points=store.Current(usage);graph.Reset=usage.Weekly.Reset;graph.InvalidateVisual();if(features!=null)features.Update(usage.Weekly.Used);}
+   codexRead=true;Finish();
+  }
+  async void ReadPc(){
+   if(pcBusy||closed)return;pcBusy=true;bool withDrives=pcTicks++%10==0;var snapshot=await Task.Run(()=>monitor.Read(withDrives));pcBusy=false;if(closed)return;
+   Level(cpu,cpuText,"CPU",snapshot.Cpu);Level(gpu,gpuText,"GPU",snapshot.Gpu);Level(ram,ramText,"RAM",snapshot.RamUsed.HasValue&&snapshot.RamTotal>0?100*snapshot.RamUsed/snapshot.RamTotal:null);
+   if(ram.Available)ramText.Text="RAM "+snapshot.RamUsed.Value.ToString("0.0")+" / "+snapshot.RamTotal.ToString("0.0")+" GiB";
+   pc=snapshot;ShowTemperature();
+   if(withDrives){drives.Children.Clear();foreach(var drive in snapshot.Drives)drives.Children.Add(DriveRow(drive));}
+   Relayout();pcRead=true;Finish();
+  }
+  static void Level(MeterStrip strip,TextBlock text,string name,double? value){strip.Available=value.HasValue;strip.Value=value??0;strip.InvalidateVisual();text.Text=name+" "+(value.HasValue?value.Value.ToString("0")+"%":"—");}
+  void ShowTemperature(){if(pc==null)return;var known=new List<string>();if(pc.CpuTemperature.HasValue)known.Add("CPU "+TemperatureDisplay.Format(pc.CpuTemperature.Value,Settings.Fahrenheit));if(pc.GpuTemperature.HasValue)known.Add("GPU "+TemperatureDisplay.Format(pc.GpuTemperature.Value,Settings.Fahrenheit));temperature.Text="Temperature · "+string.Join(" · ",known);hot=known.Count>0;}
+  UIElement DriveRow(DriveReading drive){
+   var size=Text(Size(drive.Free)+" free of "+Size(drive.Total),11,"7994AD");size.HorizontalAlignment=HorizontalAlignment.Right;var row=new Grid{Children={Text(drive.Name+"  "+drive.Label,12),size}};
+   var button=new Button{Content=row,Height=HardwareLayout.DriveRowHeight,Background=Brushes.Transparent,BorderThickness=new Thickness(0),HorizontalContentAlignment=HorizontalAlignment.Stretch,VerticalContentAlignment=VerticalAlignment.Center,Cursor=Cursors.Hand,ToolTip="Open in Explorer"};
+   button.Click+=delegate{if(DriveNavigation.Ready(drive.Name))Start(DriveNavigation.Explorer(drive.Name));};return button;
+  }
+  static string Size(long bytes){return (bytes/1073741824.0).ToString("0")+" GB";}
+  static string Time(long unix){return DateTimeOffset.FromUnixTimeSeconds(unix).LocalDateTime.ToString("ddd d MMM, HH:mm");}
+  static string Span(int minutes){return minutes%1440==0?minutes/1440+"-day":minutes%60==0?minutes/60+"-hour":minutes+"-minute";}
+  static string Count(long? tokens){if(tokens==null)return "—";double n=tokens.Value;return n>=1e9?(n/1e9).ToString("0.#")+"B":n>=1e6?(n/1e6).ToString("0.#")+"M":n>=1e3?(n/1e3).ToString("0.#")+"K":n.ToString("0");}
+  async void CheckUpdate(){try{settingsNote.Text="Checking for updates…";var found=await updates.Check(closing.Token);release=found.IsNewerThan(Product.Version)?found:null;download.IsEnabled=release!=null;settingsNote.Text=release==null?"This is the latest version.":"Version "+release.Version.ToString(3)+" is available.";}catch(Exception error){settingsNote.Text=error.Message;}}
+  async void DownloadUpdate(){try{download.IsEnabled=false;settingsNote.Text="Downloading version "+release.Version.ToString(3)+"…";await updates.Download(release,closing.Token);install.IsEnabled=true;settingsNote.Text="Version "+release.Version.ToString(3)+" is ready to install.";}catch(Exception error){download.IsEnabled=true;settingsNote.Text=error.Message;}}
+  /// <summary>
+  /// Smoke runs and live captures end once the first Codex and PC readings are in.
+  /// </summary>
+  void Finish(){if(!codexRead||!pcRead)return;if(capturing=="--capture-live")Capture();else if(smoke)window.Close();}
+  void Capture(){
+   if(closed)return;var dpi=VisualTreeHelper.GetDpi(window);var bitmap=new System.Windows.Media.Imaging.RenderTargetBitmap((int)Math.Ceiling(window.ActualWidth*dpi.DpiScaleX),(int)Math.Ceiling(window.ActualHeight*dpi.DpiScaleY),dpi.PixelsPerInchX,dpi.PixelsPerInchY,PixelFormats.Pbgra32);bitmap.Render(window);
+   var png=new System.Windows.Media.Imaging.PngBitmapEncoder();png.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));using(var file=File.Create(Path.Combine(root,capturing.TrimStart('-')+".png")))png.Save(file);window.Close();
   }
  }
  public static class Program {
