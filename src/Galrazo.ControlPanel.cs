@@ -228,7 +228,8 @@ return Aggregate(values);}finally{Marshal.FreeHGlobal(buffer);}}catch{return nul
    driveScroll.Height=Math.Max(0,layout.DriveHeight-HardwareLayout.DriveHeadingHeight);driveScroll.VerticalScrollBarVisibility=layout.ScrollDrives?ScrollBarVisibility.Auto:ScrollBarVisibility.Hidden;
    double scale=layout.Width/400;design.Height=mini?UsageHeight+6:layout.DesignHeight;design.LayoutTransform=new ScaleTransform(scale,scale);window.Width=layout.Width;window.Height=design.Height*scale;
    if(!mini&&(Settings.Width!=layout.Width||Settings.Height!=layout.Height)){Settings.Width=layout.Width;Settings.Height=layout.Height;store.Save();}
-   Keep();
+   // Only a shown window knows its screen; until then the saved position stands as it is.
+   if(window.IsLoaded)Keep();
   }
   /// <summary>
   /// Keeps the window inside the work area of its screen and saves its position when it moved.
