@@ -35,6 +35,8 @@ namespace Galrazo.Stubs {
         var response = new Dictionary<string, object> { { "id", request["id"] } };
         if (error != null) response["error"] = error; else response["result"] = result;
         Console.Out.WriteLine(json.Serialize(response));
+        // As the real CLI does, a notification follows the answer to initialize.
+        if (method == "initialize") Console.Out.WriteLine("{\"method\":\"remoteControl/status/changed\",\"params\":{}}");
         Console.Out.Flush();
       }
       return 0;
