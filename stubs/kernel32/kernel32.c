@@ -4,7 +4,6 @@
    into the test host. */
 #include <stdint.h>
 #include <stdio.h>
-#include <string.h>
 #include <unistd.h>
 
 typedef struct { uint32_t Low, High; } FILETIME;
