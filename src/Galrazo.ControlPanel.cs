@@ -257,7 +257,7 @@ return Aggregate(values);}finally{Marshal.FreeHGlobal(buffer);}}catch{return nul
    if(ram.Available)ramText.Text="RAM "+snapshot.RamUsed.Value.ToString("0.0")+" / "+snapshot.RamTotal.ToString("0.0")+" GiB";
    pc=snapshot;ShowTemperature();
    if(withDrives){drives.Children.Clear();foreach(var drive in snapshot.Drives)drives.Children.Add(DriveRow(drive));}
-   Relayout();pcRead=true;Finish();
+   Relayout();pcRead=pcTicks>1||capturing!="--capture-live";Finish();
   }
   static void Level(MeterStrip strip,TextBlock text,string name,double? value){strip.Available=value.HasValue;strip.Value=value??0;strip.InvalidateVisual();text.Text=name+" "+(value.HasValue?value.Value.ToString("0")+"%":"—");}
   void ShowTemperature(){if(pc==null)return;var known=new List<string>();if(pc.CpuTemperature.HasValue)known.Add("CPU "+TemperatureDisplay.Format(pc.CpuTemperature.Value,Settings.Fahrenheit));if(pc.GpuTemperature.HasValue)known.Add("GPU "+TemperatureDisplay.Format(pc.GpuTemperature.Value,Settings.Fahrenheit));temperature.Text="Temperature · "+string.Join(" · ",known);hot=known.Count>0;}
@@ -273,11 +273,12 @@ return Aggregate(values);}finally{Marshal.FreeHGlobal(buffer);}}catch{return nul
   async void CheckUpdate(){try{settingsNote.Text="Checking for updates…";var found=await updates.Check(closing.Token);release=found.IsNewerThan(Product.Version)?found:null;download.IsEnabled=release!=null;settingsNote.Text=release==null?"This is the latest version.":"Version "+release.Version.ToString(3)+" is available.";}catch(Exception error){settingsNote.Text=error.Message;}}
   async void DownloadUpdate(){try{download.IsEnabled=false;settingsNote.Text="Downloading version "+release.Version.ToString(3)+"…";await updates.Download(release,closing.Token);install.IsEnabled=true;settingsNote.Text="Version "+release.Version.ToString(3)+" is ready to install.";}catch(Exception error){download.IsEnabled=true;settingsNote.Text=error.Message;}}
   /// <summary>
-  /// Smoke runs and live captures end once the first Codex and PC readings are in.
+  /// Smoke runs end once the first Codex and PC readings are in; live captures wait for the second
+  /// PC reading, the first that has a CPU percentage.
   /// </summary>
   void Finish(){if(!codexRead||!pcRead)return;if(capturing=="--capture-live")Capture();else if(smoke)window.Close();}
   void Capture(){
-   if(closed)return;var dpi=VisualTreeHelper.GetDpi(window);var bitmap=new System.Windows.Media.Imaging.RenderTargetBitmap((int)Math.Ceiling(window.ActualWidth*dpi.DpiScaleX),(int)Math.Ceiling(window.ActualHeight*dpi.DpiScaleY),dpi.PixelsPerInchX,dpi.PixelsPerInchY,PixelFormats.Pbgra32);bitmap.Render(window);
+   if(closed)return;window.UpdateLayout();var dpi=VisualTreeHelper.GetDpi(window);var bitmap=new System.Windows.Media.Imaging.RenderTargetBitmap((int)Math.Ceiling(window.ActualWidth*dpi.DpiScaleX),(int)Math.Ceiling(window.ActualHeight*dpi.DpiScaleY),dpi.PixelsPerInchX,dpi.PixelsPerInchY,PixelFormats.Pbgra32);bitmap.Render(window);
    var png=new System.Windows.Media.Imaging.PngBitmapEncoder();png.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));using(var file=File.Create(Path.Combine(root,capturing.TrimStart('-')+".png")))png.Save(file);window.Close();
   }
  }
