@@ -120,11 +120,11 @@ namespace Galrazo {
       // The shortcut is read back after saving, because Save can leave no file or a file with a
       // wrong target without throwing.
       if (!IsOurShortcut(path, root)) throw new IOException("Windows did not save a working shortcut. Check that the desktop folder is writable, then try again.");
-      // This reports the item as updated or created (0x2000 or 2), by path with a flush (0x2005),
+      // This reports the item as updated or created (0x2000 or 2), by path with a flush (0x1005),
       // so the desktop refreshes its icon.
-      SHChangeNotify(existing ? 0x2000u : 2u, 0x2005u, path, IntPtr.Zero);
+      SHChangeNotify(existing ? 0x2000u : 2u, 0x1005u, path, IntPtr.Zero);
       // This refreshes the containing folder as a whole.
-      SHChangeNotify(0x1000u, 0x2005u, Path.GetDirectoryName(path), IntPtr.Zero);
+      SHChangeNotify(0x1000u, 0x1005u, Path.GetDirectoryName(path), IntPtr.Zero);
     }
   }
 }

@@ -14,6 +14,6 @@ namespace Galrazo
         public static Dictionary<string,object> Obj(object value) { return value as Dictionary<string,object>; }
         public static object Get(Dictionary<string,object> obj, string key) { return obj != null && obj.ContainsKey(key) ? obj[key] : null; }
         public static double Num(Dictionary<string,object> obj, string key, double fallback=0) { var v=Get(obj,key); return v == null ? fallback : Convert.ToDouble(v); }
-        public static string Str(Dictionary<string,object> obj, string key, string fallback="") { return Convert.ToString(Get(obj,key)) ?? fallback; }
+        public static string Str(Dictionary<string,object> obj, string key, string fallback="") { var v=Get(obj,key); return v == null ? fallback : Convert.ToString(v); }
     }
 }
