@@ -17,8 +17,8 @@ namespace Galrazo
         /// <summary>
         /// A FILETIME is split into two 32-bit halves. Value joins them into one 64-bit count.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential)] struct Ft { public uint Low, High; public ulong Value { get { return ((ulong)High<<32)|Low; } } }
-        [DllImport("kernel32.dll")] static extern bool GetSystemTimes(out Ft idle,out Ft kernel,out Ft user);
+        [StructLayout(LayoutKind.Sequential)] struct FileTime { public uint Low, High; public ulong Value { get { return ((ulong)High<<32)|Low; } } }
+        [DllImport("kernel32.dll")] static extern bool GetSystemTimes(out FileTime idle,out FileTime kernel,out FileTime user);
         /// <summary>
         /// Length must hold the struct size before the call, or GlobalMemoryStatusEx fails.
         /// </summary>
@@ -28,13 +28,13 @@ namespace Galrazo
         public PcSnapshot Read(bool includeDrives)
         {
             var snap=new PcSnapshot();
-            Ft idle,kernel,user;
+            FileTime idle,kernel,user;
             if (GetSystemTimes(out idle,out kernel,out user))
             {
                 ulong total=kernel.Value+user.Value;
                 // The first call has no earlier sample, so Cpu stays null. Kernel time includes
                 // idle time. For example, 30 idle out of 100 total ticks gives 70%.
-                if (lastTotal!=0 && total>lastTotal) { double percent=100.0*(1-(double)(idle.Value-lastIdle)/(double)(total-lastTotal)); snap.Cpu=Math.Max(0,Math.Min(100,percent)); }
+                if (lastTotal!=0 && total>lastTotal) { double percent=100.0*(1-(double)(idle.Value-lastIdle)/(total-lastTotal)); snap.Cpu=Math.Max(0,Math.Min(100,percent)); }
                 lastIdle=idle.Value; lastTotal=total;
             }
             snap.Gpu=gpu.Read();
