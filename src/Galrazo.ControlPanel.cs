@@ -46,7 +46,7 @@ namespace Galrazo {
   public double? Read(){lock(gate){try{if(!attempted){attempted=true;if(PdhOpenQueryW(null,UIntPtr.Zero,out query)!=0){return null;}if(PdhAddEnglishCounterW(query,@"\GPU Engine(*)\Utilization Percentage",UIntPtr.Zero,out counter)!=0){Dispose();return null;}}if(query==IntPtr.Zero||counter==IntPtr.Zero||PdhCollectQueryData(query)!=0){return null;}if(!seeded){seeded=true;return null;}
 // The first call passes no buffer only to learn the size; any result other than the "more data"
 // status, or a size of zero or over 32 MiB, aborts before allocating.
-uint bytes=0,count;if(PdhGetFormattedCounterArrayW(counter,0x200,ref bytes,out count,IntPtr.Zero)!=unchecked((uint)-2147481646)||bytes==0||bytes>33554432){return null;}var buffer=Marshal.AllocHGlobal((int)bytes);try{if(PdhGetFormattedCounterArrayW(counter,0x200,ref bytes,out count,buffer)!=0){return null;}int size=Marshal.SizeOf(typeof(Item));if(count>bytes/size){return null;}var values=new List<KeyValuePair<string,double>>();for(int i=0;i<count;i++){var item=(Item)Marshal.PtrToStructure(IntPtr.Add(buffer,i*size),typeof(Item));if(item.Status>1||item.Name==IntPtr.Zero)continue;string name=Marshal.PtrToStringUni(item.Name);if(name!=null)values.Add(new KeyValuePair<string,double>(name,item.Value));}
+uint bytes=0,count;if(PdhGetFormattedCounterArrayW(counter,0x200,ref bytes,out count,IntPtr.Zero)!=0x800007D2||bytes==0||bytes>33554432){return null;}var buffer=Marshal.AllocHGlobal((int)bytes);try{if(PdhGetFormattedCounterArrayW(counter,0x200,ref bytes,out count,buffer)!=0){return null;}int size=Marshal.SizeOf(typeof(Item));if(count>bytes/size){return null;}var values=new List<KeyValuePair<string,double>>();for(int i=0;i<count;i++){var item=(Item)Marshal.PtrToStructure(IntPtr.Add(buffer,i*size),typeof(Item));if(item.Status>1||item.Name==IntPtr.Zero)continue;string name=Marshal.PtrToStringUni(item.Name);if(name!=null)values.Add(new KeyValuePair<string,double>(name,item.Value));}
 return Aggregate(values);}finally{Marshal.FreeHGlobal(buffer);}}catch{return null;}}}
   public void Dispose(){lock(gate){if(query != IntPtr.Zero)PdhCloseQuery(query); query=counter=IntPtr.Zero;}}
  }
@@ -292,7 +292,7 @@ return Aggregate(values);}finally{Marshal.FreeHGlobal(buffer);}}catch{return nul
   [STAThread] public static void Main(string[] args) {
    string root=AppDomain.CurrentDomain.BaseDirectory;
    try{
-   if(args.Contains("--stop-existing")){Product.Signal("Local\\Galrazo.ControlPanel.Stop");return;}
+   if(args.Contains("--stop-existing")){Product.Signal(Product.StopEvent);return;}
    if(args.Contains("--self-test")){Tests.Run(args.Length>1?args[1]:Path.Combine(root,"self-test.txt"));return;}
    // Capture and smoke runs skip the single-instance mutex, so they can run beside a normal
    // instance.
@@ -301,7 +301,7 @@ return Aggregate(values);}finally{Marshal.FreeHGlobal(buffer);}}catch{return nul
    // A second instance first asks the running one to show itself through a named signal; only if
    // that fails does it look for the window by title and restore it (9 restores a minimized
    // window).
-   if(!capture&&!smoke){mutex=new Mutex(true,"Local\\Galrazo.ControlPanel.Desktop",out first);if(!first){if(!Product.Signal("Local\\Galrazo.ControlPanel.Show")){IntPtr hwnd=FindWindow(null,"Team 357 — Codex Usage Utility");if(hwnd==IntPtr.Zero)hwnd=FindWindow(null,"Team 357 Control Panel");if(hwnd!=IntPtr.Zero){ShowWindow(hwnd,9);SetForegroundWindow(hwnd);}}mutex.Dispose();return;}}
+   if(!capture&&!smoke){mutex=new Mutex(true,"Local\\Galrazo.ControlPanel.Desktop",out first);if(!first){if(!Product.Signal(Product.ShowEvent)){IntPtr hwnd=FindWindow(null,Product.Title);if(hwnd==IntPtr.Zero)hwnd=FindWindow(null,"Team 357 Control Panel");if(hwnd!=IntPtr.Zero){ShowWindow(hwnd,9);SetForegroundWindow(hwnd);}}mutex.Dispose();return;}}
    var app=new Application();app.ShutdownMode=ShutdownMode.OnMainWindowClose;
    // Unhandled UI exceptions are written to a file and the app exits with code 1 instead of
    // crashing without a message.

@@ -61,7 +61,7 @@ namespace Galrazo
         public void Save() { Write("settings.json",Settings); }
         public void Prune()
         {
-            DateTimeOffset now=clock(); var cutoff=now.ToUnixTimeSeconds()-14L*24L*60L*60L; var future=now.ToUnixTimeSeconds()+300;
+            DateTimeOffset now=clock(); var cutoff=now.ToUnixTimeSeconds()-RetentionDays*86400L; var future=now.ToUnixTimeSeconds()+300;
             if (History.RemoveAll(p=>p.At<cutoff || p.At>future)>0) Write("history.json",History);
             foreach(var name in new []{"settings.json.tmp","history.json.tmp"}) try { string partial=Path.Combine(Folder,name); if(File.Exists(partial)) File.Delete(partial); } catch {}
             // The error log sits in the parent of Folder and is deleted after 14 days without a

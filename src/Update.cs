@@ -106,7 +106,7 @@ namespace Galrazo {
         // accepted from the exact address.
         request.AllowAutoRedirect = false;
         request.UseDefaultCredentials = false;
-        request.UserAgent = "Galrazo-Codex-Usage-Utility/0.4.15";
+        request.UserAgent = "Galrazo-Codex-Usage-Utility/" + Product.Version;
         request.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
         using (timeout.Token.Register(request.Abort)) {
           timeout.Token.ThrowIfCancellationRequested();
